@@ -1,0 +1,11 @@
+namespace PriviLia;
+
+/// <summary>
+/// Records how the app was opened: by push, deep link or by hand.
+/// </summary>
+public enum LaunchMethod
+{
+    PUSH,
+    DEEPLINK,
+    MANUAL
+}
