@@ -7,7 +7,6 @@ namespace PriviLia.Droid {
     ///  Resource type class generated to support source generation and XAML compilation. You should not
     ///  modify this class directly
     /// </summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.0.99")]
     public partial class Resource {
         public partial class Attribute {
             static Attribute() {

@@ -4,7 +4,6 @@ using Prism;
 using Prism.Ioc;
 using Prism.Plugin.Popups;
 using PriviLia.Helpers;
-using PriviLia.Resources;
 using PriviLia.Services;
 using PriviLia.Views;
 using System;

@@ -11,6 +11,7 @@ using PriviLia.Services;
 
 namespace PriviLia.Droid.Services
 {
+    using IIxranixService = PriviLia.Services.IIxranixService;
     public class IxranixService_Droid : IIxranixService
 	{
 		public IxranixService_Droid()

@@ -1,6 +1,7 @@
 namespace PriviLia.Services;
 
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Globalization;
 using Xamarin.Forms;
@@ -108,6 +109,13 @@ public interface ISignerService
     void OnSignatureException(PendingFastAuth pending, Exception exception);
     INavigationService NavigationService { get; set; }
     bool IsPending(PendingFastAuth pendingFastAuth);
+
+    /// <summary>
+    /// Accepts or denies the request with the device's key. The last three arguments are optional
+    /// answer fields sent to the server as they are.
+    /// </summary>
+    Task AcceptAsync(PendingFastAuth pending, bool? allowAnyHTTPSCertificate, IList<string> selectedOptions, IList<string> enteredValues, string comment);
+    Task DenyAsync(PendingFastAuth pending, bool? allowAnyHTTPSCertificate, IList<string> selectedOptions, IList<string> enteredValues, string comment);
 }
 
 /// <summary>
@@ -118,4 +126,33 @@ public enum NativeAuthenticationResult
     NotAvailable,
     Authenticated,
     NotAuthenticated
+}
+
+/// <summary>
+/// Face recognition of the device. Callers check GetAviability before calling Authneticate.
+/// </summary>
+public interface IFaceAuth
+{
+    void Authneticate(Action successAction, Action denyAction);
+    bool GetAviability();
+}
+
+/// <summary>
+/// The device credential (lock screen PIN, pattern or password). GetAviability is false without a
+/// secure lock screen.
+/// </summary>
+public interface IPasswordAuth
+{
+    Task<bool> Authneticate();
+    bool GetAviability();
+}
+
+/// <summary>
+/// Registration run by the app's bound service; getFCMTokenAsync gives the push token of a sender
+/// id.
+/// </summary>
+public interface IIxranixService
+{
+    Task<IList<License>> RegisterAsync(string serverUrl, string username, string password, Func<string, Task<string>> getFCMTokenAsync);
+    bool IsRegistrationInProgress { get; }
 }

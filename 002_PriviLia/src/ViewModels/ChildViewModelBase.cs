@@ -6,7 +6,6 @@ using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Navigation;
 using Prism.Services;
-using Prism.AppModel;
 using PriviLia.Services;
 using PriviLia.Helpers;
 using System.Collections.Generic;

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Xamarin.Forms;
-using Prism.AppModel;
 
 namespace PriviLia.ViewModels
 {

@@ -16,7 +16,6 @@ using PriviLia.Helpers;
 using FastAuthSDK.Exceptions;
 using PriviLia.Models;
 using System.Security;
-using Prism.AppModel;
 
 
 namespace PriviLia.ViewModels

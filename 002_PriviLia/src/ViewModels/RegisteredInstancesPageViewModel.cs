@@ -1,5 +1,6 @@
 using FastAuthSDK;
 using FastAuthSDK.Models;
+using License = FastAuthSDK.Models.License;
 using Prism.Commands;
 using Prism.Navigation;
 using Prism.Services;

@@ -2,7 +2,6 @@ using FastAuthSDK;
 using FastAuthSDK.Exceptions;
 using FastAuthSDK.Models;
 using Prism.Commands;
-using Prism.Events;
 using Prism.Navigation;
 using Prism.Services;
 using PriviLia.Helpers;
@@ -220,7 +219,7 @@ namespace PriviLia.ViewModels
 			catch (Exception ex) when (ex is SignatureExpiredException || ex is SignatureNotFoundException || ex is NotBelongToUserException
 							   || ex is SignVerificationException || ex is HttpRequestException || ex is TokenNotAssociatedException)
 			{
-				await _dialogService.DisplayAlertAsync("Error happened", ex.Message, AppResources.OK_BUTTON);
+				await _dialogService.DisplayAlertAsync("Error happened", ex.Message, AppResources.MSG_OK);
 			}
 			catch (InvalidCertificateException ex)
 			{
@@ -250,7 +249,7 @@ namespace PriviLia.ViewModels
 					}
 					catch (Exception ex2)
 					{
-						await _dialogService.DisplayAlertAsync("Error happened", ex2.Message, AppResources.OK_BUTTON);
+						await _dialogService.DisplayAlertAsync("Error happened", ex2.Message, AppResources.MSG_OK);
 						Result = ResultEnum.DENIED;
 					}
 				}
@@ -267,7 +266,7 @@ namespace PriviLia.ViewModels
 			catch (Exception ex) when (ex is SignatureExpiredException || ex is SignatureNotFoundException || ex is NotBelongToUserException
 							   || ex is SignVerificationException || ex is HttpRequestException || ex is InvalidCertificateException || ex is TokenNotAssociatedException)
 			{
-				await _dialogService.DisplayAlertAsync("Error happened", ex.Message, AppResources.OK_BUTTON);
+				await _dialogService.DisplayAlertAsync("Error happened", ex.Message, AppResources.MSG_OK);
 			}
 		}
 

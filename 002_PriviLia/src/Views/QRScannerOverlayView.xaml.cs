@@ -1,5 +1,4 @@
 using BarcodeScanner.Mobile;
-using PriviLia.Res;
 using System.Text;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

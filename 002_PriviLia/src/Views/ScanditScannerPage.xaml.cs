@@ -1,4 +1,3 @@
-using PriviLia.Resx;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

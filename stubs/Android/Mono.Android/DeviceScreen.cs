@@ -16,6 +16,38 @@ namespace Android.StandIn
     public static class DeviceScreen
     {
         static readonly List<DevicePrompt> prompts = new List<DevicePrompt>();
+        static readonly List<string> shown = new List<string>();
+
+        /// <summary>The device's clipboard (shown on the screen).</summary>
+        public static string Clipboard { get; set; }
+
+        /// <summary>Shows a passing line (a toast, the browser opening, a vibration) in the next screen print.</summary>
+        public static void Show(string line)
+        {
+            lock (shown) shown.Add(line);
+        }
+
+        /// <summary>The passing lines shown since the last call.</summary>
+        public static IReadOnlyList<string> TakeShown()
+        {
+            lock (shown)
+            {
+                var lines = shown.ToArray();
+                shown.Clear();
+                return lines;
+            }
+        }
+
+        /// <summary>Answers the given prompt (null dismisses it); false when it is no longer open.</summary>
+        public static bool Answer(DevicePrompt prompt, string button)
+        {
+            lock (prompts)
+            {
+                if (!prompts.Remove(prompt)) return false;
+            }
+            prompt.Answer.TrySetResult(button);
+            return true;
+        }
 
         /// <summary>The data folder of the device, set by the launcher.</summary>
         public static string DataFolder { get; set; }

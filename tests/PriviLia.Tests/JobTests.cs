@@ -1,0 +1,194 @@
+// One test for each job of the app, driven as a user drives the phone.
+using System;
+using System.IO;
+using Xunit;
+
+namespace PriviLia.Tests
+{
+    [Collection("device")]
+    public class JobTests
+    {
+        readonly Server server;
+
+        public JobTests(Server server)
+        {
+            this.server = server;
+        }
+
+        [Fact]
+        public void FirstStartSetsThePinAndGoesOnToRegistration()
+        {
+            using var phone = new Phone(this.server);
+            phone.Do("start");
+            phone.Do("answer Allow");
+            Assert.Contains("Enter your desired PIN", phone.Screen);
+            Assert.Contains("too simple", phone.EnterPin("111111"));
+            phone.Do("answer OK");
+            phone.EnterPin(Phone.Pin);
+            Assert.Contains("Confirm the PIN", phone.Screen);
+            Assert.Contains("are different", phone.EnterPin("246801"));
+            phone.Do("answer OK");
+            phone.EnterPin(Phone.Pin);
+            Assert.Contains("PIN Successfully Set", phone.EnterPin(Phone.Pin));
+            Assert.Contains("page RegistrationPage", phone.Do("answer OK"));
+        }
+
+        [Fact]
+        public void LaterStartsLogInWithThePinAndCountDownWrongTries()
+        {
+            var data = Paths.NewFolder();
+            using (var phone = new Phone(this.server, data))
+            {
+                phone.Setup();
+            }
+            using (var phone = new Phone(this.server, data))
+            {
+                Assert.Contains("Enter your PIN", phone.Do("start"));
+                Assert.Contains("Wrong PIN. Please, try again. 9", phone.EnterPin("000000"));
+            }
+            using (var phone = new Phone(this.server, data))
+            {
+                phone.Do("start");
+                Assert.Contains("page RegistrationPage", phone.EnterPin(Phone.Pin));
+            }
+        }
+
+        [Fact]
+        public void DeviceCredentialLogsInInsteadOfThePin()
+        {
+            var data = Paths.NewFolder();
+            using (var phone = new Phone(this.server, data))
+            {
+                phone.Setup();
+            }
+            using (var phone = new Phone(this.server, data, true, "--secure-lock-screen"))
+            {
+                phone.Do("start");
+                Assert.Contains("device credential screen", phone.Screen);
+                Assert.Contains("page RegistrationPage", phone.Do("answer Confirm"));
+            }
+        }
+
+        [Fact]
+        public void SettingsChangesThePin()
+        {
+            var data = Paths.NewFolder();
+            using (var phone = new Phone(this.server, data))
+            {
+                phone.Setup();
+                phone.Do("back");
+                phone.Do("tap Menu");
+                phone.Do("tap settings-pin-button");
+                phone.EnterPin("246813");
+                Assert.Contains("PIN Successfully Set", phone.EnterPin("246813"));
+                phone.Do("answer OK");
+            }
+            using (var phone = new Phone(this.server, data))
+            {
+                phone.Do("start");
+                Assert.Contains("Wrong PIN", phone.EnterPin(Phone.Pin));
+                Assert.DoesNotContain("page PINCodePage", phone.EnterPin("246813"));
+            }
+        }
+
+        [Fact]
+        public void RegistersADeviceWithUsernameAndCode()
+        {
+            using var phone = new Phone(this.server).Setup();
+            Assert.DoesNotContain("register-sever-url", phone.Screen);
+            phone.Register("alice", "100001");
+            Assert.Contains("Token registered successfully", phone.Screen);
+            phone.Do("answer OK");
+            Assert.Contains("1 license", phone.WaitFor("page RegisteredDevicesPage"));
+        }
+
+        [Fact]
+        public void RegistersFromAWhitelistedRegistrationLink()
+        {
+            using var phone = new Phone(this.server).Setup();
+            phone.Do("link juralogin://juralogin/register?server=https%3A%2F%2Fauthvendor.example&username=dave&code=100004");
+            phone.EnterPin(Phone.Pin);
+            Assert.Contains("Token registered successfully", phone.WaitFor("prompt"));
+        }
+
+        [Fact]
+        public void ScannedOtpauthCodeAddsARotatingToken()
+        {
+            using var phone = new Phone(this.server).Setup();
+            phone.Do("back");
+            phone.Do("tap scan-button");
+            phone.Do("scan " + QrCodes.Write("otpauth://totp/Shop:alice?secret=JBSWY3DPEHPK3PXP&issuer=Shop"));
+            phone.Do("answer OK");
+            var first = phone.WaitFor("row 0");
+            Assert.Contains("Shop", first);
+            phone.Do("tap row 0");
+            Assert.Contains("clipboard:", phone.Screen);
+        }
+
+        [Fact]
+        public void ScannedAuthenticationCodeSignsTheLogin()
+        {
+            using var phone = new Phone(this.server).Setup().Register("erin", "100005");
+            phone.Do("answer OK");
+            var request = this.server.CreateRequest("erin", extra: "&pending=false");
+            phone.Do("tap scan-button");
+            phone.Do("scan " + QrCodes.Write(request.GetProperty("challenge").GetString()));
+            phone.WaitFor("prompt");
+            Assert.Equal("accepted", this.server.Status(request.GetProperty("id").GetString()));
+        }
+
+        [Fact]
+        public void AuthenticationLinkSignsTheLoginAfterThePin()
+        {
+            var data = Paths.NewFolder();
+            using (var phone = new Phone(this.server, data))
+            {
+                phone.Setup().Register("frank", "100006");
+            }
+            var request = this.server.CreateRequest("frank", extra: "&pending=false");
+            using (var phone = new Phone(this.server, data))
+            {
+                phone.Do("link " + request.GetProperty("link").GetString());
+                phone.EnterPin(Phone.Pin);
+                phone.WaitFor("prompt");
+            }
+            Assert.Equal("accepted", this.server.Status(request.GetProperty("id").GetString()));
+        }
+
+        [Fact]
+        public void PendingRequestIsShownAndAnswered()
+        {
+            using var phone = new Phone(this.server).Setup().Register("grace", "100007");
+            phone.Do("answer OK");
+            var login = this.server.CreateRequest("grace", extra: "&title=Login%20to%20Shop");
+            phone.WaitFor("Login to Shop");
+            phone.Do("tap sign-button");
+            Assert.Equal("accepted", this.server.Status(login.GetProperty("id").GetString()));
+            var payment = this.server.CreateRequest("grace", "TRANSACTION", "&title=Pay&data=100%20EUR");
+            phone.Do("push " + string.Join(" ", "challenge=" + payment.GetProperty("challenge").GetString(), "notification-title=Pay", "notification-body=Pay", "purpose=TRANSACTION"));
+            phone.WaitFor("100 EUR");
+            phone.Do("tap reject-button");
+            Assert.Equal("denied", this.server.Status(payment.GetProperty("id").GetString()));
+        }
+
+        [Fact]
+        public void GeneralNotificationOpenedFromThePushIsAnswered()
+        {
+            var data = Paths.NewFolder();
+            using (var phone = new Phone(this.server, data))
+            {
+                phone.Setup().Register("heidi", "100008");
+            }
+            var notice = this.server.CreateRequest("heidi", "GENERAL_NOTIFICATION", "&title=Notice&body=Maintenance");
+            var push = notice.GetProperty("push");
+            using (var phone = new Phone(this.server, data))
+            {
+                phone.Do($"start challenge={push.GetProperty("challenge").GetString()} notification-title=Notice notification-body=Maintenance purpose=GENERAL_NOTIFICATION");
+                phone.EnterPin(Phone.Pin);
+                phone.WaitFor("Maintenance");
+                phone.Do("tap sign-button");
+            }
+            Assert.Equal("accepted", this.server.Status(notice.GetProperty("id").GetString()));
+        }
+    }
+}
