@@ -45,7 +45,7 @@ namespace FastAuthServer
                     case "--sender-id": senderId = value; i++; break;
                     case "--user": AddUser(value); i++; break;
                     default:
-                        Console.Error.WriteLine("unknown option " + args[i] + "; see /work/notes/server.md");
+                        Console.Error.WriteLine("unknown option " + args[i] + "; see README.md");
                         return 2;
                 }
             }

@@ -25,5 +25,8 @@ namespace Rg.Plugins.Popup.Pages
         public IPopupAnimation Animation { get; set; }
 
         public bool CloseWhenBackgroundIsClicked { get; set; } = true;
+
+        /// <summary>Not handled here, so the back key closes the popup: the device pops it off the popup stack.</summary>
+        protected override bool OnBackButtonPressed() => false;
     }
 }

@@ -181,6 +181,17 @@ namespace PriviLia.Tests
             return this;
         }
 
+        /// <summary>Opens the camera from the token list, granting the camera permission first.</summary>
+        public string OpenScanner()
+        {
+            if (this.Do("tap scan-button").Contains("[Allow]"))
+            {
+                this.Do("answer Allow");
+                this.Do("tap scan-button");
+            }
+            return this.Screen;
+        }
+
         public void Dispose()
         {
             if (!this.process.HasExited)

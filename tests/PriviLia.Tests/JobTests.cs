@@ -116,12 +116,12 @@ namespace PriviLia.Tests
         {
             using var phone = new Phone(this.server).Setup();
             phone.Do("back");
-            phone.Do("tap scan-button");
+            phone.OpenScanner();
             phone.Do("scan " + QrCodes.Write("otpauth://totp/Shop:alice?secret=JBSWY3DPEHPK3PXP&issuer=Shop"));
             phone.Do("answer OK");
             var first = phone.WaitFor("row 0");
             Assert.Contains("Shop", first);
-            phone.Do("tap row 0");
+            phone.Do("tap Shop");
             Assert.Contains("clipboard:", phone.Screen);
         }
 
@@ -131,7 +131,7 @@ namespace PriviLia.Tests
             using var phone = new Phone(this.server).Setup().Register("erin", "100005");
             phone.Do("answer OK");
             var request = this.server.CreateRequest("erin", extra: "&pending=false");
-            phone.Do("tap scan-button");
+            phone.OpenScanner();
             phone.Do("scan " + QrCodes.Write(request.GetProperty("challenge").GetString()));
             phone.WaitFor("prompt");
             Assert.Equal("accepted", this.server.Status(request.GetProperty("id").GetString()));
@@ -189,6 +189,86 @@ namespace PriviLia.Tests
                 phone.Do("tap sign-button");
             }
             Assert.Equal("accepted", this.server.Status(notice.GetProperty("id").GetString()));
+        }
+    
+        [Fact]
+        public void RegisteredInstancesResetThePushTokenAndDeleteALicense()
+        {
+            using var phone = new Phone(this.server).Setup().Register("ivan", "100009");
+            phone.Do("answer OK");
+            phone.Do("tap registered-instances-button");
+            phone.WaitFor("ivan");
+            phone.Do("tap ivan");
+            phone.Do("answer Reset FCM Token");
+            phone.Do("answer Accept");
+            Assert.Contains("The token was updated succesfully.", phone.WaitFor("prompt"));
+            phone.Do("answer Accept");
+            phone.Do("tap ivan");
+            phone.Do("answer Delete Token");
+            phone.Do("answer Delete");
+            Assert.Contains("list (0 rows)", phone.Screen);
+        }
+
+        [Fact]
+        public void SettingsFaqAndAboutShowTheirPages()
+        {
+            using var phone = new Phone(this.server).Setup();
+            phone.Do("back");
+            phone.Do("tap Menu");
+            Assert.Contains("list (8 rows)", phone.Do("tap settings-faq-button"));
+            Assert.Contains("faq-information: Open Settings", phone.Do("tap How do I change my PIN?"));
+            phone.Do("back");
+            phone.Do("back");
+            Assert.Contains("about-version: 1.0.0", phone.Do("tap settings-about-button"));
+            Assert.Contains("browser opened https://www.authority.example", phone.Do("tap url"));
+        }
+
+        [Fact]
+        public void ExpiredSessionAsksForThePinOnReturn()
+        {
+            using var phone = new Phone(this.server).Setup();
+            phone.Do("back");
+            phone.Do("pause");
+            phone.Do("wait 125");
+            Assert.Contains("Enter your PIN", phone.Do("resume"));
+        }
+
+        [Fact]
+        public void RootedDeviceIsWipedAndTheAppExits()
+        {
+            var data = Paths.NewFolder();
+            using (var phone = new Phone(this.server, data))
+            {
+                phone.Setup();
+            }
+            using (var phone = new Phone(this.server, data, true, "--build-tags", "test-keys"))
+            {
+                phone.Do("start");
+                Assert.True(phone.Ended);
+            }
+            using (var phone = new Phone(this.server, data))
+            {
+                Assert.Contains("Enter your desired PIN", phone.Do("start"));
+            }
+        }
+
+        [Fact]
+        public void StartBringsThePushTokenUpToDate()
+        {
+            var data = Paths.NewFolder();
+            using (var phone = new Phone(this.server, data))
+            {
+                phone.Setup().Register("judy", "100010");
+            }
+            var tokens = Path.Combine(data, "push-tokens.txt");
+            var sender = File.ReadAllLines(tokens)[0].Split('=')[0];
+            File.WriteAllText(tokens, sender + "=rotated-token-of-judy\n");
+            using (var phone = new Phone(this.server, data))
+            {
+                phone.Do("start");
+                phone.EnterPin(Phone.Pin);
+            }
+            Assert.Contains("set to rotated-token-of-judy", this.server.Output);
         }
     }
 }

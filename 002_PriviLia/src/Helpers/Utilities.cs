@@ -84,7 +84,7 @@ public static class Utilities
     /// <summary>
     /// A session expires after this long without any user action.
     /// </summary>
-    private static readonly TimeSpan SessionTimeout = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan SessionTimeout = TimeSpan.FromMinutes(2);
 
     private static DateTime lastUserAction = DateTime.Now;
     private static bool sessionExpired;

@@ -83,7 +83,8 @@ namespace Android.Launcher
             switch (verb)
             {
                 case "start":
-                    var intent = rest.Length == 0 ? AndroidDevice.LauncherIntent() : new Intent(null) { ComponentType = AndroidDevice.MainActivityType };
+                    // With extras: the intent of an opened notification, which clears the task of a running app.
+                    var intent = rest.Length == 0 ? AndroidDevice.LauncherIntent() : new Intent(null) { ComponentType = AndroidDevice.MainActivityType, Flags = ActivityFlags.NewTask | ActivityFlags.ClearTask };
                     foreach (var pair in Pairs(rest))
                     {
                         intent.PutExtra(pair.Key, pair.Value);
@@ -110,6 +111,8 @@ namespace Android.Launcher
                     break;
                 case "scan" when rest.Length > 0:
                     if (!File.Exists(rest)) return "no such image file: " + rest;
+                    var unreadable = Unreadable(rest);
+                    if (unreadable != null) return unreadable;
                     bool seen = false;
                     OnMain(() => seen = AndroidDevice.State == AppState.Resumed && DeviceScreen.ShowToCamera(Path.GetFullPath(rest)));
                     if (!seen) return "no camera is on screen";
@@ -132,6 +135,23 @@ namespace Android.Launcher
                     return running || verb != "pause" && verb != "resume" ? "unknown command or missing argument: " + line : "the app is not running";
             }
             return error;
+        }
+
+        /// <summary>Why the camera cannot make out this file (not readable, not an image), or null.</summary>
+        static string Unreadable(string imageFile)
+        {
+            try
+            {
+                using (var stream = File.OpenRead(imageFile))
+                {
+                    StbImageSharp.ImageResult.FromStream(stream);
+                }
+                return null;
+            }
+            catch (Exception e)
+            {
+                return "cannot read image file " + imageFile + ": " + e.Message;
+            }
         }
 
         static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);

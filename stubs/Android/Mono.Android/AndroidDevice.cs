@@ -89,10 +89,20 @@ namespace Android.StandIn
 
         #region life cycle (run on the main loop)
 
-        /// <summary>Opens the app with this intent: launches it, or hands a running app the new intent (single task).</summary>
+        /// <summary>
+        /// Opens the app with this intent: launches it, or hands a running app the new intent (single task);
+        /// with NewTask | ClearTask the running activity is finished and a new one is created with the intent.
+        /// </summary>
         public static void Start(Intent intent)
         {
             if (State == AppState.Ended) return;
+            if (Activity != null && (intent.Flags & (ActivityFlags.NewTask | ActivityFlags.ClearTask)) == (ActivityFlags.NewTask | ActivityFlags.ClearTask))
+            {
+                ToBackground(true);
+                Activity.DoDestroy();
+                Activity = null;
+                Away = null;
+            }
             if (Activity == null)
             {
                 Activity = (Activity)Activator.CreateInstance(MainActivityType);

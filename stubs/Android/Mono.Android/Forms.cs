@@ -277,19 +277,21 @@ namespace Android.StandIn
 
         static PropertyInfo PopupNavigation => Type.GetType("Rg.Plugins.Popup.Services.PopupNavigation, Rg.Plugins.Popup")?.GetProperty("Instance");
 
+        /// <summary>Shows the application; a new activity's application replaces the one before, modal pages included.</summary>
         internal static void Load(Application application)
         {
+            if (App == null) MainLoop.WorkDone += () => Refresh();
+            lock (modals) modals.Clear();
             App = application;
             application.NavigationProxy.Inner = new ModalNavigation();
             application.PropertyChanged += (s, e) =>
             {
                 // A new main page replaces the whole screen, modal pages included.
-                if (e.PropertyName == nameof(Application.MainPage))
+                if (e.PropertyName == nameof(Application.MainPage) && s == App)
                 {
                     lock (modals) modals.Clear();
                 }
             };
-            MainLoop.WorkDone += () => Refresh();
         }
 
         static IEnumerable<Page> Chain(Page page)
