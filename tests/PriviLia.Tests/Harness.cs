@@ -45,6 +45,7 @@ namespace PriviLia.Tests
             "alice:100001", "bob:100002,challenge=Enter the SMS code:200002", "carol:100003,licenses=0",
             "dave:100004", "erin:100005", "frank:100006", "grace:100007", "heidi:100008", "ivan:100009",
             "judy:100010", "ken:100011", "lena:100012", "mike:100013", "nina:100014", "oscar:100015",
+            "pat:100016", "quinn:100017",
         };
         readonly Process process;
         readonly StringBuilder output = new StringBuilder();
@@ -53,7 +54,9 @@ namespace PriviLia.Tests
 
         public Server()
         {
-            this.CertificateFile = Path.Combine(Paths.NewFolder(), "server.pem");
+            // The test process itself trusts the certificate at SSL_CERT_FILE (test.runsettings).
+            this.CertificateFile = Environment.GetEnvironmentVariable("SSL_CERT_FILE") ?? Path.Combine(Paths.NewFolder(), "server.pem");
+            Directory.CreateDirectory(Path.GetDirectoryName(this.CertificateFile));
             var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             info.ArgumentList.Add(Paths.Output("stubs/FastAuthServer", "FastAuthServer"));
             foreach (var arg in new[] { "--port", "443", "--admin-port", AdminPort.ToString(), "--cert-out", this.CertificateFile,

@@ -109,6 +109,7 @@ namespace PriviLia.Tests
             phone.Do("link juralogin://juralogin/register?server=https%3A%2F%2Fauthvendor.example&username=dave&code=100004");
             phone.EnterPin(Phone.Pin);
             Assert.Contains("Token registered successfully", phone.WaitFor("prompt"));
+            Assert.Contains("registration of dave accepted at https://authvendor.example", this.server.Output);
         }
 
         [Fact]
@@ -121,7 +122,7 @@ namespace PriviLia.Tests
             phone.Do("answer OK");
             var first = phone.WaitFor("row 0");
             Assert.Contains("Shop", first);
-            phone.Do("tap Shop");
+            phone.Do("tap Shop (alice)");
             Assert.Contains("clipboard:", phone.Screen);
         }
 
@@ -197,13 +198,13 @@ namespace PriviLia.Tests
             using var phone = new Phone(this.server).Setup().Register("ivan", "100009");
             phone.Do("answer OK");
             phone.Do("tap registered-instances-button");
-            phone.WaitFor("ivan");
-            phone.Do("tap ivan");
+            phone.WaitFor("FastAuth");
+            phone.Do("tap FastAuth");
             phone.Do("answer Reset FCM Token");
             phone.Do("answer Accept");
             Assert.Contains("The token was updated succesfully.", phone.WaitFor("prompt"));
             phone.Do("answer Accept");
-            phone.Do("tap ivan");
+            phone.Do("tap FastAuth");
             phone.Do("answer Delete Token");
             phone.Do("answer Delete");
             Assert.Contains("list (0 rows)", phone.Screen);
@@ -229,7 +230,7 @@ namespace PriviLia.Tests
             using var phone = new Phone(this.server).Setup();
             phone.Do("back");
             phone.Do("pause");
-            phone.Do("wait 125");
+            for (var i = 0; i < 25; i++) phone.Do("wait 5");
             Assert.Contains("Enter your PIN", phone.Do("resume"));
         }
 
@@ -239,16 +240,17 @@ namespace PriviLia.Tests
             var data = Paths.NewFolder();
             using (var phone = new Phone(this.server, data))
             {
-                phone.Setup();
+                phone.Setup().Register("lena", "100012");
             }
             using (var phone = new Phone(this.server, data, true, "--build-tags", "test-keys"))
             {
-                phone.Do("start");
+                Assert.Contains("rooted", phone.Do("start"));
                 Assert.True(phone.Ended);
             }
             using (var phone = new Phone(this.server, data))
             {
-                Assert.Contains("Enter your desired PIN", phone.Do("start"));
+                phone.Do("start");
+                Assert.Contains("page RegistrationPage", phone.EnterPin(Phone.Pin));
             }
         }
 
