@@ -20,7 +20,9 @@ namespace PriviLia.Tests
         [Fact]
         public async Task BoundServiceRegistersADevice()
         {
+            // The device boots: its data folder and its main loop.
             DeviceScreen.DataFolder = Paths.NewFolder();
+            MainLoop.Start();
             var service = new IxranixService_Droid();
             IList<License> licenses = null;
             // The service is bound asynchronously: until it is connected the call returns null.
