@@ -45,7 +45,7 @@ namespace PriviLia.Tests
             "alice:100001", "bob:100002,challenge=Enter the SMS code:200002", "carol:100003,licenses=0",
             "dave:100004", "erin:100005", "frank:100006", "grace:100007", "heidi:100008", "ivan:100009",
             "judy:100010", "ken:100011", "lena:100012", "mike:100013", "nina:100014", "oscar:100015",
-            "pat:100016", "quinn:100017",
+            "pat:100016", "quinn:100017", "rita:100018",
         };
         readonly Process process;
         readonly StringBuilder output = new StringBuilder();

@@ -49,6 +49,7 @@ namespace PriviLia.Tests
             using (var phone = new Phone(this.server, data))
             {
                 phone.Do("start");
+                Assert.Contains("Wrong PIN. Please, try again. 8", phone.EnterPin("000000"));
                 Assert.Contains("page RegistrationPage", phone.EnterPin(Phone.Pin));
             }
         }
@@ -107,7 +108,6 @@ namespace PriviLia.Tests
         {
             using var phone = new Phone(this.server).Setup();
             phone.Do("link juralogin://juralogin/register?server=https%3A%2F%2Fauthvendor.example&username=dave&code=100004");
-            phone.EnterPin(Phone.Pin);
             Assert.Contains("Token registered successfully", phone.WaitFor("prompt"));
             Assert.Contains("registration of dave accepted at https://authvendor.example", this.server.Output);
         }
@@ -185,7 +185,6 @@ namespace PriviLia.Tests
             using (var phone = new Phone(this.server, data))
             {
                 phone.Do($"start challenge={push.GetProperty("challenge").GetString()} notification-title=Notice notification-body=Maintenance purpose=GENERAL_NOTIFICATION");
-                phone.EnterPin(Phone.Pin);
                 phone.WaitFor("Maintenance");
                 phone.Do("tap sign-button");
             }
@@ -208,6 +207,7 @@ namespace PriviLia.Tests
             phone.Do("answer Delete Token");
             phone.Do("answer Delete");
             Assert.Contains("list (0 rows)", phone.Screen);
+            Assert.Contains("No licenses found", phone.Do("back"));
         }
 
         [Fact]

@@ -97,7 +97,6 @@ namespace PriviLia.Tests
         {
             using var phone = new Phone(this.server).Setup();
             phone.Do("link juralogin://juralogin/register?server=https%3A%2F%2Fevil.example&username=mike&code=100013");
-            phone.EnterPin(Phone.Pin);
             phone.WaitFor("prompt");
             Assert.Contains("registration of mike accepted at https://register.customer.example", this.server.Output);
         }
@@ -153,12 +152,35 @@ namespace PriviLia.Tests
         }
 
         [Fact]
-        public void InvalidLinkIsReportedAfterLogin()
+        public void InvalidLinkIsReported()
         {
             using var phone = new Phone(this.server).Setup();
             phone.Do("link juralogin://juralogin/unknown?x=1");
-            phone.EnterPin(Phone.Pin);
             Assert.Contains("Incorrect registration method", phone.WaitFor("prompt"));
+        }
+    
+        [Fact]
+        public void NotificationsPageAdvancesOnlyOnAnAnswerTheServerTakes()
+        {
+            var data = Paths.NewFolder();
+            using (var phone = new Phone(this.server, data))
+            {
+                phone.Setup().Register("rita", "100018");
+            }
+            var notice = this.server.CreateRequest("rita", "GENERAL_NOTIFICATION", "&title=Notice&body=Maintenance");
+            var open = $"start challenge={notice.GetProperty("push").GetProperty("challenge").GetString()} notification-title=Notice notification-body=Maintenance purpose=GENERAL_NOTIFICATION";
+            using (var phone = new Phone(this.server, data))
+            {
+                phone.Do(open);
+                phone.WaitFor("Maintenance");
+                phone.Do("tap reject-button");
+                Assert.Equal("denied", this.server.Status(notice.GetProperty("id").GetString()));
+                phone.Do(open);
+                phone.WaitFor("Maintenance");
+                phone.Do("tap sign-button");
+                phone.WaitFor("prompt");
+                Assert.Contains("body: Maintenance", phone.Do("answer OK"));
+            }
         }
     }
 }
