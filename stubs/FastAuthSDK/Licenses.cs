@@ -48,9 +48,6 @@ namespace FastAuthSDK.Models
         [JsonInclude]
         public string FcmSenderId { get; internal set; }
 
-        [JsonIgnore]
-        public string FCMSenderId => FcmSenderId;
-
         [JsonInclude]
         public string PushToken { get; internal set; }
 

@@ -77,19 +77,5 @@ namespace Android.StandIn
             handler(imageFile);
             return true;
         }
-
-        /// <summary>Answers the newest prompt; false when no prompt is open.</summary>
-        public static bool Answer(string button)
-        {
-            DevicePrompt prompt;
-            lock (prompts)
-            {
-                if (prompts.Count == 0) return false;
-                prompt = prompts[prompts.Count - 1];
-                prompts.RemoveAt(prompts.Count - 1);
-            }
-            prompt.Answer.TrySetResult(button);
-            return true;
-        }
     }
 }
