@@ -174,6 +174,18 @@ namespace PriviLia.Tests
             return this;
         }
 
+        /// <summary>
+        /// A phone whose app has had its first start (and, with a user, a registration) and is closed
+        /// again; returns its data folder for the starts that follow.
+        /// </summary>
+        public static string Installed(Server server, string user = null, string code = null)
+        {
+            var data = Paths.NewFolder();
+            using var phone = new Phone(server, data).Setup();
+            if (user != null) phone.Register(user, code);
+            return data;
+        }
+
         /// <summary>Registers the user with the built-in server from the registration screen.</summary>
         public Phone Register(string user, string code)
         {

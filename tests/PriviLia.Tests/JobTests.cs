@@ -36,11 +36,7 @@ namespace PriviLia.Tests
         [Fact]
         public void LaterStartsLogInWithThePinAndCountDownWrongTries()
         {
-            var data = Paths.NewFolder();
-            using (var phone = new Phone(this.server, data))
-            {
-                phone.Setup();
-            }
+            var data = Phone.Installed(this.server);
             using (var phone = new Phone(this.server, data))
             {
                 Assert.Contains("Enter your PIN", phone.Do("start"));
@@ -57,11 +53,7 @@ namespace PriviLia.Tests
         [Fact]
         public void DeviceCredentialLogsInInsteadOfThePin()
         {
-            var data = Paths.NewFolder();
-            using (var phone = new Phone(this.server, data))
-            {
-                phone.Setup();
-            }
+            var data = Phone.Installed(this.server);
             using (var phone = new Phone(this.server, data, true, "--secure-lock-screen"))
             {
                 phone.Do("start");
@@ -141,11 +133,7 @@ namespace PriviLia.Tests
         [Fact]
         public void AuthenticationLinkSignsTheLoginAfterThePin()
         {
-            var data = Paths.NewFolder();
-            using (var phone = new Phone(this.server, data))
-            {
-                phone.Setup().Register("frank", "100006");
-            }
+            var data = Phone.Installed(this.server, "frank", "100006");
             var request = this.server.CreateRequest("frank", extra: "&pending=false");
             using (var phone = new Phone(this.server, data))
             {
@@ -175,11 +163,7 @@ namespace PriviLia.Tests
         [Fact]
         public void GeneralNotificationOpenedFromThePushIsAnswered()
         {
-            var data = Paths.NewFolder();
-            using (var phone = new Phone(this.server, data))
-            {
-                phone.Setup().Register("heidi", "100008");
-            }
+            var data = Phone.Installed(this.server, "heidi", "100008");
             var notice = this.server.CreateRequest("heidi", "GENERAL_NOTIFICATION", "&title=Notice&body=Maintenance");
             var push = notice.GetProperty("push");
             using (var phone = new Phone(this.server, data))
@@ -237,11 +221,7 @@ namespace PriviLia.Tests
         [Fact]
         public void RootedDeviceIsWipedAndTheAppExits()
         {
-            var data = Paths.NewFolder();
-            using (var phone = new Phone(this.server, data))
-            {
-                phone.Setup().Register("lena", "100012");
-            }
+            var data = Phone.Installed(this.server, "lena", "100012");
             using (var phone = new Phone(this.server, data, true, "--build-tags", "test-keys"))
             {
                 Assert.Contains("rooted", phone.Do("start"));
@@ -257,11 +237,7 @@ namespace PriviLia.Tests
         [Fact]
         public void StartBringsThePushTokenUpToDate()
         {
-            var data = Paths.NewFolder();
-            using (var phone = new Phone(this.server, data))
-            {
-                phone.Setup().Register("judy", "100010");
-            }
+            var data = Phone.Installed(this.server, "judy", "100010");
             var tokens = Path.Combine(data, "push-tokens.txt");
             var sender = File.ReadAllLines(tokens)[0].Split('=')[0];
             File.WriteAllText(tokens, sender + "=rotated-token-of-judy\n");

@@ -30,11 +30,7 @@ namespace PriviLia.Tests
         [Fact]
         public void TenWrongPinsLockTheAppAcrossRestarts()
         {
-            var data = Paths.NewFolder();
-            using (var phone = new Phone(this.server, data))
-            {
-                phone.Setup();
-            }
+            var data = Phone.Installed(this.server);
             using (var phone = new Phone(this.server, data))
             {
                 phone.Do("start");
@@ -162,11 +158,7 @@ namespace PriviLia.Tests
         [Fact]
         public void NotificationsPageAdvancesOnlyOnAnAnswerTheServerTakes()
         {
-            var data = Paths.NewFolder();
-            using (var phone = new Phone(this.server, data))
-            {
-                phone.Setup().Register("rita", "100018");
-            }
+            var data = Phone.Installed(this.server, "rita", "100018");
             var notice = this.server.CreateRequest("rita", "GENERAL_NOTIFICATION", "&title=Notice&body=Maintenance");
             var open = $"start challenge={notice.GetProperty("push").GetProperty("challenge").GetString()} notification-title=Notice notification-body=Maintenance purpose=GENERAL_NOTIFICATION";
             using (var phone = new Phone(this.server, data))
