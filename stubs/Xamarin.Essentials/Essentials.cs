@@ -85,17 +85,9 @@ namespace Xamarin.Essentials
     {
         static readonly DeviceFile file = new DeviceFile("preferences.json");
 
-        public static bool Get(string key, bool defaultValue) => file.Get(key) is string v ? bool.Parse(v) : defaultValue;
-
         public static int Get(string key, int defaultValue) => file.Get(key) is string v ? int.Parse(v) : defaultValue;
 
-        public static string Get(string key, string defaultValue) => file.Get(key) ?? defaultValue;
-
-        public static void Set(string key, bool value) => file.Set(key, value.ToString());
-
         public static void Set(string key, int value) => file.Set(key, value.ToString());
-
-        public static void Set(string key, string value) => file.Set(key, value);
 
         public static void Clear() => file.Clear();
     }

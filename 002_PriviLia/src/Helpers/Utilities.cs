@@ -9,7 +9,6 @@ using FastAuthSDK.Models;
 using Prism.Navigation;
 using Prism.Services;
 using PriviLia.Services;
-using Xamarin.Essentials;
 using Xamarin.Forms;
 
 /// <summary>
@@ -242,18 +241,12 @@ public static class Utilities
         return await Core.UpdateFCMTokenAsync(senderId => firebaseService.GetTokenAsync(senderId, "FCM"));
     }
 
-    private const string MigratedToSDKKey = "MigratedToSDK";
-
     /// <summary>
     /// One-time move of stored data into the SDK's storage. No earlier storage format exists, so
-    /// it only records that it has run.
+    /// there is nothing to move.
     /// </summary>
     public static Task MigrateToSDKAsync()
     {
-        if (!Preferences.Get(MigratedToSDKKey, false))
-        {
-            Preferences.Set(MigratedToSDKKey, true);
-        }
         return Task.CompletedTask;
     }
 
