@@ -66,11 +66,13 @@ namespace PriviLia.Droid
 		{
 			// Stays null if the binder is not a IxranixServiceBinder.
 			Binder = service as IxranixServiceBinder;
+			IsConnected = true;
 		}
 
 		public void OnServiceDisconnected(ComponentName name)
 		{
 			Binder = null;
+			IsConnected = false;
 		}
 
 		public IList<License> Register(string serverUrl, string username, string password, Func<string, System.Threading.Tasks.Task<string>> getFCMTokenAsync)

@@ -121,13 +121,27 @@ namespace PriviLia.Tests
         [Fact]
         public void ScannedAuthenticationCodeSignsTheLogin()
         {
-            using var phone = new Phone(this.server).Setup().Register("erin", "100005");
-            phone.Do("answer OK");
-            var request = this.server.CreateRequest("erin", extra: "&pending=false");
-            phone.OpenScanner();
-            phone.Do("scan " + QrCodes.Write(request.GetProperty("challenge").GetString()));
-            phone.WaitFor("prompt");
-            Assert.Equal("accepted", this.server.Status(request.GetProperty("id").GetString()));
+            var data = Paths.NewFolder();
+            using (var phone = new Phone(this.server, data).Setup().Register("erin", "100005"))
+            {
+                phone.Do("answer OK");
+                var request = this.server.CreateRequest("erin", extra: "&pending=false");
+                phone.OpenScanner();
+                phone.Do("scan " + QrCodes.Write(request.GetProperty("challenge").GetString()));
+                phone.WaitFor("prompt");
+                Assert.Equal("accepted", this.server.Status(request.GetProperty("id").GetString()));
+            }
+            // An untrusted certificate stays refused even when the user accepts it.
+            var insecure = this.server.CreateRequest("erin", extra: "&pending=false");
+            using (var phone = new Phone(this.server, data, trusted: false))
+            {
+                phone.Do("start");
+                phone.EnterPin(Phone.Pin);
+                phone.OpenScanner();
+                phone.Do("scan " + QrCodes.Write(insecure.GetProperty("challenge").GetString()));
+                Assert.Contains("Connection not secure", phone.Do("answer Accept"));
+            }
+            Assert.Equal("pending", this.server.Status(insecure.GetProperty("id").GetString()));
         }
 
         [Fact]

@@ -33,15 +33,15 @@ namespace PriviLia.Droid.Services
 			{
 				try
 				{
-					// Static, so the count spans all instances; the plain increment and decrement
-					// are not atomic across concurrent calls.
-					registrations++;
+					// Static, so the count spans all instances; it is raised and lowered
+					// atomically, as concurrent calls run on thread-pool threads.
+					System.Threading.Interlocked.Increment(ref registrations);
 					return serviceConnection.Register(serverUrl, username, password, getFCMTokenAsync);
 				}
 				finally
 				{
 					// The finally block lowers the count even when registration throws.
-					registrations--;
+					System.Threading.Interlocked.Decrement(ref registrations);
 				}
 			});
 		}

@@ -217,6 +217,7 @@ namespace PriviLia.ViewModels
             MessagingCenter.Unsubscribe<Page>(GetType(), "EnteredForeground");
             MessagingCenter.Unsubscribe<Page>(GetType(), "EnteredBackground");
             MessagingCenter.Unsubscribe<Page, Dictionary<string, string>>(GetType(), "NotificationReceived");
+            MessagingCenter.Unsubscribe<Page, Dictionary<string, string>>(GetType(), "GeneralNotificationOpened");
             MessagingCenter.Unsubscribe<Page>(GetType(), "Destroy");
             MessagingCenter.Unsubscribe<Page>(GetType(), "RequireLogin"); 
         }

@@ -152,16 +152,17 @@ namespace PriviLia.ViewModels
         }
 
         /// <summary>
-        /// Runs off the UI thread. Sign posts its dialogs back to the main thread itself.
+        /// Runs on the UI thread, so Sign sets IsLoading, which disables both buttons, before the
+        /// tap returns.
         /// </summary>
         private void Accept()
         {
-            Task.Run(async () => { await AcceptAsync(); });
+            AcceptAsync();
         }
 
 		private void Reject()
         {
-            Task.Run(async () => { await RejectAsync(); });
+            RejectAsync();
         }
 
         async private Task AcceptAsync()

@@ -295,11 +295,11 @@ namespace PriviLia.ViewModels
                         Utilities.StartSessionCheck(_closeAppService, _navigationService);
 
                         // The screen closes before the login service is told on iOS and after it
-                        // is told on Android. Result is set to OK before the Android GoBackAsync,
-                        // so OnNavigatedFrom does not report a cancellation.
+                        // is told on Android. Result is set to OK before either GoBackAsync, so
+                        // OnNavigatedFrom does not report a cancellation.
+                        Result = ResultEnum.OK;
                         if (Device.RuntimePlatform.Equals("iOS")) await _loginService.NavigationService.GoBackAsync();
                         _loginService.OnCustomPinAuthenticationAsync(CustomPinAuthenticationResult.AuthenticatedWithApplicationPIN);
-                        Result = ResultEnum.OK;
 
                         if (Device.RuntimePlatform.Equals("Android"))
                                 await _navigationService.GoBackAsync();
@@ -449,13 +449,13 @@ namespace PriviLia.ViewModels
                 var nativeResult = await _loginService.NativeAuthenticationAsync();
                 if (nativeResult.Equals(NativeAuthenticationResult.Authenticated))
                 {
-                    // The platform order here matches the PIN path: iOS navigates back before the
-                    // callback, and Android after Result is set to OK.
+                    // The platform order here matches the PIN path: Result is set to OK first,
+                    // then iOS navigates back before the callback, and Android after it.
+                    Result = ResultEnum.OK;
                     if (Device.RuntimePlatform.Equals("iOS"))
                         await _loginService.NavigationService.GoBackAsync(null, null,false);
                     
                     _loginService.OnCustomPinAuthenticationAsync(CustomPinAuthenticationResult.AuthenticatedWithNative);
-                    Result = ResultEnum.OK;
                     if (Device.RuntimePlatform.Equals("Android"))
                         await _navigationService.GoBackAsync(null, null, false);
                         

@@ -20,8 +20,8 @@ namespace PriviLia.ViewModels
 
         /// <summary>
         /// Runs the signing and tells the user the outcome. A server whose certificate is not
-        /// trusted is signed to only after the user accepts it; declining shows the
-        /// not-completed message.
+        /// trusted is never signed to: accepting it tries again with the certificate checked, and
+        /// that or declining shows the not-completed message.
         /// </summary>
         private async Task AuthenticateAsync(Func<bool, Task<bool>> sign, string allowedMessage)
         {
@@ -43,7 +43,7 @@ namespace PriviLia.ViewModels
                         throw;
                     }
 
-                    allowed = await sign(true);
+                    allowed = await sign(false);
                 }
 
                 if (allowed)

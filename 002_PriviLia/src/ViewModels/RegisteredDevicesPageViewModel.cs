@@ -407,14 +407,14 @@ namespace PriviLia.ViewModels
             CheckPendingsPeriodically();
 
             // On a rooted Android device the app shows a warning, wipes the SDK storage and the
-            // settings, and then exits. The finally block makes sure the exit happens even if
-            // clearing throws.
+            // settings, and then exits. The storage is cleared off the main thread and waited
+            // for; the finally block makes sure the exit happens even if clearing throws.
             if (Device.RuntimePlatform.Equals("Android") && osService.IsRooted())
             {
                 messageService.LongAlert(AppResources.ROOTED_DEVICE_WARNING);
                 try
                 {
-                    CrossFastAuthSDK.Current.Storage.ClearAsync();
+                    Task.Run(() => CrossFastAuthSDK.Current.Storage.ClearAsync()).GetAwaiter().GetResult();
                     Settings.Reset();
                 }
                 finally
@@ -517,8 +517,18 @@ namespace PriviLia.ViewModels
                     Device.BeginInvokeOnMainThread(async () =>
                     {
                         this.IsLoading = true;
-                        await scannerDelegate.DidScanAsync("QR", result.Text);
-                        this.IsLoading = false;
+                        try
+                        {
+                            await scannerDelegate.DidScanAsync("QR", result.Text);
+                        }
+                        catch (Exception e)
+                        {
+                            await this._dialogService.DisplayAlertAsync(AppResources.ERROR_TITLE, e.Message, AppResources.MSG_OK);
+                        }
+                        finally
+                        {
+                            this.IsLoading = false;
+                        }
                     });
                 };
 

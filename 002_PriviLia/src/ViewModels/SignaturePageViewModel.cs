@@ -215,6 +215,7 @@ namespace PriviLia.ViewModels
 			try
 			{
 				await CallAction(Signer.AcceptAsync, false);
+				Result = ResultEnum.ACCEPTED;
 			}
 			catch (Exception ex) when (ex is SignatureExpiredException || ex is SignatureNotFoundException || ex is NotBelongToUserException
 							   || ex is SignVerificationException || ex is HttpRequestException || ex is TokenNotAssociatedException)
@@ -245,7 +246,7 @@ namespace PriviLia.ViewModels
 					try
 					{
 
-						await CallAction(Signer.AcceptAsync, true);
+						await CallAction(Signer.AcceptAsync, false);
 					}
 					catch (Exception ex2)
 					{
@@ -253,6 +254,10 @@ namespace PriviLia.ViewModels
 						Result = ResultEnum.DENIED;
 					}
 				}
+			}
+			catch (Exception ex)
+			{
+				await _dialogService.DisplayAlertAsync("Error happened", ex.Message, AppResources.MSG_OK);
 			}
 
 		}
@@ -262,9 +267,14 @@ namespace PriviLia.ViewModels
 			try
 			{
 				await CallAction(Signer.DenyAsync, false);
+				Result = ResultEnum.DENIED;
 			}
 			catch (Exception ex) when (ex is SignatureExpiredException || ex is SignatureNotFoundException || ex is NotBelongToUserException
 							   || ex is SignVerificationException || ex is HttpRequestException || ex is InvalidCertificateException || ex is TokenNotAssociatedException)
+			{
+				await _dialogService.DisplayAlertAsync("Error happened", ex.Message, AppResources.MSG_OK);
+			}
+			catch (Exception ex)
 			{
 				await _dialogService.DisplayAlertAsync("Error happened", ex.Message, AppResources.MSG_OK);
 			}

@@ -50,7 +50,14 @@ namespace PriviLia.Views
             // The delegate may touch the UI, so the call is marshalled to the main thread.
             Device.BeginInvokeOnMainThread(async () =>
             {
-                await myScanDelegate.DidScanAsync("QR", result);
+                try
+                {
+                    await myScanDelegate.DidScanAsync("QR", result);
+                }
+                catch (Exception ex)
+                {
+                    await Application.Current.MainPage.DisplayAlert(AppResources.ERROR_TITLE, ex.Message, AppResources.MSG_OK);
+                }
             });
 
         }

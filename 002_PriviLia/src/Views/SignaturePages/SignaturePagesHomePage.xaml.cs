@@ -11,6 +11,7 @@ namespace PriviLia.Views.SignaturePages
         /// </summary>
         public SignaturePagesHomeView()
         {
+            InitializeComponent();
         }
     }
 }
