@@ -8,7 +8,7 @@ using Xamarin.Essentials;
 public static class Settings
 {
     private const string ApplicationPINAttemptsLeftKey = "ApplicationPINAttemptsLeft";
-    private const int MaxApplicationPINAttempts = 10;
+    public const int MaxApplicationPINAttempts = 10;
 
     /// <summary>
     /// The version of the installed app, as the About page shows it.

@@ -1,5 +1,3 @@
-/// PriviLia.ChildViewModelBase: Implement a base class to be used by viewmodels
-
 using System;
 using Prism;
 using Prism.Commands;

@@ -1,5 +1,3 @@
-/// PriviLia.FAQDetailPageViewModel: Implement the FAQDetailPageViewModel clas
-
 using Prism.Mvvm;
 using Prism.Navigation;
 using PriviLia.Models;
@@ -56,11 +54,11 @@ namespace PriviLia.ViewModels
         {
             // A missing "info" entry gives null and leaves Information unchanged. A value of
             // another type throws InvalidCastException.
-            ApplicationInfo _app_info = (ApplicationInfo)parameters["info"];
-            if(_app_info != null)
+            ApplicationInfo applicationInfo = (ApplicationInfo)parameters["info"];
+            if(applicationInfo != null)
             {
                 // Only the answer is taken; the entry's Title is not shown on this page.
-                Information = _app_info.Info;
+                Information = applicationInfo.Info;
             }
         }
 

@@ -1,6 +1,3 @@
-/// PriviLia.FAQPageViewModel: Implement the FAQPageViewModel clas
-
-
 using Prism.Commands;
 using Prism.Navigation;
 using Prism.Services;
@@ -68,7 +65,7 @@ namespace PriviLia.ViewModels
             // Eight question and answer pairs in display order. Title is shown in the list and
             // Info on the detail page. A new question needs both resource strings and an entry
             // here.
-            var questionaries = new List<ApplicationInfo>() {
+            var questions = new List<ApplicationInfo>() {
                     new ApplicationInfo() { Title = AppResources.FAQ_QUESTION1, Info=AppResources.FAQ_ANSWER1 },
                     new ApplicationInfo() { Title = AppResources.FAQ_QUESTION2, Info = AppResources.FAQ_ANSWER2 },
                     new ApplicationInfo() { Title = AppResources.FAQ_QUESTION3, Info = AppResources.FAQ_ANSWER3 },
@@ -79,7 +76,7 @@ namespace PriviLia.ViewModels
                     new ApplicationInfo() { Title = AppResources.FAQ_QUESTION8, Info = AppResources.FAQ_ANSWER8 },
                 };
 
-            questionaries.ForEach(ApplicationFAQ.Add);
+            questions.ForEach(ApplicationFAQ.Add);
 
         }
 

@@ -1,5 +1,3 @@
-/// PriviLia.GeneralNotificationsPageViewModel: Implement the GeneralNotificationsPageViewModel class
-
 using System;
 using Prism.Commands;
 using Prism.Navigation;
@@ -193,9 +191,9 @@ namespace PriviLia.ViewModels
             try
             {
                 IsLoading = true;
-                var i = await CallAction(action, challenge);
+                var succeeded = await CallAction(action, challenge);
                 Index++;
-                if (!i || Index >= Challenges.Count )
+                if (!succeeded || Index >= Challenges.Count )
                 {
                     await _navigationService.GoBackAsync();
                 }

@@ -228,7 +228,7 @@ namespace PriviLia.ViewModels
         /// This is the maximum number of wrong PIN tries before the app locks. It is reloaded from
         /// Settings for non-setup purposes.
         /// </summary>
-        private int _attemptsLeft = 10;
+        private int _attemptsLeft = Settings.MaxApplicationPINAttempts;
         private string Purpose;
 
         public PINCodePageViewModel(INavigationService navigationService, IPageDialogService dialogService, ICloseApp closeAppService, IMessage messageService, ILoginService loginService)
@@ -289,7 +289,7 @@ namespace PriviLia.ViewModels
                     {
                         // A correct PIN restores the full allowance of ten tries. The counter is
                         // also written to Settings, so the count carries over to the next visit.
-                        _attemptsLeft=10;
+                        _attemptsLeft=Settings.MaxApplicationPINAttempts;
                         Settings.ApplicationPINAttemptsLeft = _attemptsLeft;
 
                         Utilities.StartSessionCheck(_closeAppService, _navigationService);
@@ -298,10 +298,10 @@ namespace PriviLia.ViewModels
                         // is told on Android. Result is set to OK before either GoBackAsync, so
                         // OnNavigatedFrom does not report a cancellation.
                         Result = ResultEnum.OK;
-                        if (Device.RuntimePlatform.Equals("iOS")) await _loginService.NavigationService.GoBackAsync();
+                        if (Device.RuntimePlatform.Equals(Device.iOS)) await _loginService.NavigationService.GoBackAsync();
                         _loginService.OnCustomPinAuthenticationAsync(CustomPinAuthenticationResult.AuthenticatedWithApplicationPIN);
 
-                        if (Device.RuntimePlatform.Equals("Android"))
+                        if (Device.RuntimePlatform.Equals(Device.Android))
                                 await _navigationService.GoBackAsync();
 
                         return;
@@ -352,7 +352,7 @@ namespace PriviLia.ViewModels
                     {
                         if (_firstPIN.Equals(EnteredPIN))
                         {
-                            Settings.ApplicationPINAttemptsLeft = 10;
+                            Settings.ApplicationPINAttemptsLeft = Settings.MaxApplicationPINAttempts;
                             Utilities.setLoggedIn(true);
                             Utilities.StartSessionCheck(_closeAppService, _navigationService);
                             await _dialogService.DisplayAlertAsync(AppResources.PIN_SET_SUCCESS_TITLE, AppResources.MSG_PIN_SET_SUCCESS, AppResources.MSG_OK);
@@ -424,7 +424,7 @@ namespace PriviLia.ViewModels
                 // in Settings.
                 if (purpose.Equals("Setup") || purpose.Equals("InitialSetup"))
                 {
-                    _attemptsLeft = 10;
+                    _attemptsLeft = Settings.MaxApplicationPINAttempts;
                 }
                 else
                 {
@@ -452,11 +452,11 @@ namespace PriviLia.ViewModels
                     // The platform order here matches the PIN path: Result is set to OK first,
                     // then iOS navigates back before the callback, and Android after it.
                     Result = ResultEnum.OK;
-                    if (Device.RuntimePlatform.Equals("iOS"))
+                    if (Device.RuntimePlatform.Equals(Device.iOS))
                         await _loginService.NavigationService.GoBackAsync(null, null,false);
                     
                     _loginService.OnCustomPinAuthenticationAsync(CustomPinAuthenticationResult.AuthenticatedWithNative);
-                    if (Device.RuntimePlatform.Equals("Android"))
+                    if (Device.RuntimePlatform.Equals(Device.Android))
                         await _navigationService.GoBackAsync(null, null, false);
                         
                 }
@@ -471,48 +471,48 @@ namespace PriviLia.ViewModels
         /// </summary>
         private static bool isValid(string pin)
         {
-            var tri = false;
+            var patternBroken = false;
 
             // A PIN of length 0 or 1 never enters the loop, so it fails this first check.
             for (var i = 0; i < (pin.Length - 1); i++)
                 if (pin[i] != pin[i + 1])
                 {
-                    tri = true;
+                    patternBroken = true;
                     break;
                 }
 
-            if (!tri)
+            if (!patternBroken)
             {
                 return false;
             }
                 
 
-            tri = false;
+            patternBroken = false;
 
             for (var i = 0; i < (pin.Length - 1); i++)
                 if ((pin[i]-48 + 1) % 10 != pin[i + 1]-48)
                 {
-                    tri = true;
+                    patternBroken = true;
                     break;
                 }
 
-            if (!tri)
+            if (!patternBroken)
             {
                 return false;
             }
 
-            tri = false;
+            patternBroken = false;
 
             // This is the same test with the pair reversed, so it catches descending runs such as
             // "321098".
             for (var i = 0; i < (pin.Length - 1); i++)
                 if ((pin[i+1]-48 + 1) % 10 != pin[i]-48)
                 {
-                    tri = true;
+                    patternBroken = true;
                     break;
                 }
 
-            if (!tri)
+            if (!patternBroken)
             {
                 return false;
             }

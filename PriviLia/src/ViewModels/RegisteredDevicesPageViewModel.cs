@@ -409,7 +409,7 @@ namespace PriviLia.ViewModels
             // On a rooted Android device the app shows a warning, wipes the SDK storage and the
             // settings, and then exits. The storage is cleared off the main thread and waited
             // for; the finally block makes sure the exit happens even if clearing throws.
-            if (Device.RuntimePlatform.Equals("Android") && osService.IsRooted())
+            if (Device.RuntimePlatform.Equals(Device.Android) && osService.IsRooted())
             {
                 messageService.LongAlert(AppResources.ROOTED_DEVICE_WARNING);
                 try
@@ -427,7 +427,7 @@ namespace PriviLia.ViewModels
         private void CheckPendingsPeriodically()
         {
             TimeSpan time = TimeSpan.FromSeconds(8);
-            App _app = (App)Application.Current;
+            App app = (App)Application.Current;
 
             // Returning true keeps this check repeating every 8 seconds. Pending sign requests are
             // only processed when no registration is in progress, a user is logged in and the app
@@ -438,7 +438,7 @@ namespace PriviLia.ViewModels
                 // this cast throws inside the timer callback.
                 if(!(Boolean)Prism.PrismApplicationBase.Current.Properties["isRegistering"] &&
                Utilities.isLoggedIn() &&
-               _app.isRunningForeground)
+               app.isRunningForeground)
                 {
                     Utilities.SignPendingFastAuthAsync(_navigationService, _messageService, _dialogService);
                 }
@@ -536,11 +536,11 @@ namespace PriviLia.ViewModels
             }
             else if (Helpers.QRReaders.MLKIT.Equals(Helpers.QRReaders.SCANDIT))
             {
-                var secondPage = new ScanditScannerPage(scannerDelegate)
+                var scanditPage = new ScanditScannerPage(scannerDelegate)
                 {
                     Title = AppResources.LOGIN_TITLE
                 };
-                await Application.Current.MainPage.Navigation.PushAsync(secondPage);
+                await Application.Current.MainPage.Navigation.PushAsync(scanditPage);
             }
             else if (Helpers.QRReaders.MLKIT.Equals(Helpers.QRReaders.MLKIT))
             {
@@ -710,7 +710,7 @@ namespace PriviLia.ViewModels
                 }
                 else
                 {
-                    if (Device.RuntimePlatform == "iOS")
+                    if (Device.RuntimePlatform == Device.iOS)
                     {
                         Utilities.Login(_navigationService, _closeApp, _dialogService,_messageService);
                     }
@@ -798,11 +798,11 @@ namespace PriviLia.ViewModels
 
         public partial class ScannerDelegate : IScannerDelegate
         {
-            private RegisteredDevicesPageViewModel registeredDevicesPage;
+            private RegisteredDevicesPageViewModel registeredDevicesPageViewModel;
 
-            public ScannerDelegate(RegisteredDevicesPageViewModel registeredDevicesPage)
+            public ScannerDelegate(RegisteredDevicesPageViewModel registeredDevicesPageViewModel)
             {
-                this.registeredDevicesPage = registeredDevicesPage;
+                this.registeredDevicesPageViewModel = registeredDevicesPageViewModel;
             }
 
             public async Task DidScanAsync(string symbology, string code)
@@ -821,7 +821,7 @@ namespace PriviLia.ViewModels
                     if (await AuthenticationChallenge.IsValidAuthenticationChallengeAsync(code))
                     {
                         var challenge = await AuthenticationChallenge.FromBase64Async(code);
-                        await this.AuthenticaticateAsync(challenge);
+                        await this.AuthenticateAsync(challenge);
                     }
                     else if (RegistrationLink.IsValidRegistrationLink(code, true, null))
                     {
@@ -829,12 +829,12 @@ namespace PriviLia.ViewModels
                         {
                             { "RegistrationLink", RegistrationLink.From(new Uri(code), true, null) }
                         };
-                        await this.registeredDevicesPage._navigationService.NavigateAsync("RegistrationPage", parms, false, true);
+                        await this.registeredDevicesPageViewModel._navigationService.NavigateAsync("RegistrationPage", parms, false, true);
                     }
                     else if (OTPAuthLink.IsValidOTPAuthLink(code))
                     {
                         await CrossFastAuthSDK.Current.RegisterAsync(OTPAuthLink.From(code), true, null);
-                        await this.registeredDevicesPage._dialogService.DisplayAlertAsync(
+                        await this.registeredDevicesPageViewModel._dialogService.DisplayAlertAsync(
                             AppResources.SUCCESS_TITLE,
                             AppResources.TOKEN_REGISTERED_SUCCESFULLY_MESSAGE,
                             AppResources.MSG_OK);
@@ -843,10 +843,10 @@ namespace PriviLia.ViewModels
                         // IsRegistered and Legend match what OnNavigatedTo would compute.
                         var fastAuthLicenses = await CrossFastAuthSDK.Current.Storage.GetFastAuthLicensesAsync();
                         var totpLicenses = await CrossFastAuthSDK.Current.Storage.GetTOTPLicensesAsync();
-                        this.registeredDevicesPage.TOTPLicenses = new ObservableCollection<TOTPLicense>(totpLicenses);
+                        this.registeredDevicesPageViewModel.TOTPLicenses = new ObservableCollection<TOTPLicense>(totpLicenses);
                         var total = fastAuthLicenses.Count + totpLicenses.Count;
-                        this.registeredDevicesPage.IsRegistered = total > 0;
-                        this.registeredDevicesPage.Legend = this.registeredDevicesPage.IsRegistered ?
+                        this.registeredDevicesPageViewModel.IsRegistered = total > 0;
+                        this.registeredDevicesPageViewModel.Legend = this.registeredDevicesPageViewModel.IsRegistered ?
                             string.Format(
                                 "{0} {1}",
                                 total,
@@ -854,12 +854,12 @@ namespace PriviLia.ViewModels
                             AppResources.LEGEND_NO_REGISTERED_LICENSES;
                         // Reloads the TOTP list after the legend is set, so the page shows the
                         // list as stored at this point.
-                        this.registeredDevicesPage.TOTPLicenses = new ObservableCollection<TOTPLicense>(
+                        this.registeredDevicesPageViewModel.TOTPLicenses = new ObservableCollection<TOTPLicense>(
                             await CrossFastAuthSDK.Current.Storage.GetTOTPLicensesAsync());
                     }
                     else
                     {
-                        await this.registeredDevicesPage._dialogService.DisplayAlertAsync(
+                        await this.registeredDevicesPageViewModel._dialogService.DisplayAlertAsync(
                             AppResources.ERROR_TITLE,
                             AppResources.ERROR_INVALID_QRCODE,
                             AppResources.MSG_OK);

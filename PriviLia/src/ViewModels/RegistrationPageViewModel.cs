@@ -266,9 +266,8 @@ namespace PriviLia.ViewModels
                 await _dialogService.DisplayAlertAsync(AppResources.SUCCESS_TITLE, (licenses.Count() == 1 ? AppResources.TOKEN_REGISTERED_SUCCESFULLY_MESSAGE : AppResources.TOKENS_REGISTERED_SUCCESFULLY_MESSAGE), AppResources.MSG_OK);
                 await _navigationService.GoBackAsync();
             }
-            catch (InvalidCertificateException certificationEx)
+            catch (InvalidCertificateException)
             {
-                _ = certificationEx.Message;
                 await _dialogService.DisplayAlertAsync(AppResources.CONNECTION_NOT_SECURE_DIALOG_TITLE, AppResources.CONNECTION_NOT_SECURE_REGISTRATION_NOT_COMPLETED_DIALOG_BODY, AppResources.MSG_OK);
                 // The page is left only when all three values were supplied. Otherwise it stays
                 // open so the form can be corrected.
@@ -276,17 +275,15 @@ namespace PriviLia.ViewModels
                     return;
                 await _navigationService.GoBackAsync();
             }
-            catch (HttpRequestException connectionEx)
+            catch (HttpRequestException)
             {
-                _ = connectionEx.Message;
                 await _dialogService.DisplayAlertAsync(AppResources.ERROR_TITLE, AppResources.ERROR_CONNECTION_FAILURE, AppResources.MSG_OK);
                 if (IsEmptyServer || !IsUsernameProvided || !IsPasswordProvided)
                     return;
                 await _navigationService.GoBackAsync();
             }
-            catch (TaskCanceledException taskEx)
+            catch (TaskCanceledException)
             {
-                _ = taskEx.Message;
                 await _dialogService.DisplayAlertAsync(AppResources.ERROR_TITLE, AppResources.ERROR_CONNECTION_FAILURE, AppResources.MSG_OK);
                 if (IsEmptyServer || !IsUsernameProvided || !IsPasswordProvided)
                     return;
@@ -322,7 +319,6 @@ namespace PriviLia.ViewModels
                     await _navigationService.GoBackAsync();
                 }
             }
-#nullable enable
             catch (Exception generalEx)
             {
                 await _dialogService.DisplayAlertAsync(AppResources.ERROR_TITLE, generalEx.Message, AppResources.MSG_OK);
@@ -331,7 +327,6 @@ namespace PriviLia.ViewModels
                     return;
                 await _navigationService.GoBackAsync();
             }
-#nullable disable
             finally
             {
                 IsLoading = false;
@@ -446,7 +441,7 @@ namespace PriviLia.ViewModels
                     }
                     else if (RegistrationLink.IsValidRegistrationLink(code, true))
                     {
-                        await registrationPageViewModel.HandleAuthenticationLinkAsync(RegistrationLink.From(new System.Uri(code), true));
+                        await registrationPageViewModel.HandleRegistrationLinkAsync(RegistrationLink.From(new System.Uri(code), true));
                     }
                     else
                     {
@@ -473,7 +468,7 @@ namespace PriviLia.ViewModels
                 await Utilities.Login(_navigationService, _closeApp, _dialogService, _messageService);
                 if (LoginService.IsLoggedIn)
                 {
-                    this.HandleAuthenticationLinkAsync((RegistrationLink)parameters[nameof(RegistrationLink)]);
+                    this.HandleRegistrationLinkAsync((RegistrationLink)parameters[nameof(RegistrationLink)]);
 
                 }
             }
@@ -484,7 +479,7 @@ namespace PriviLia.ViewModels
         /// IsURLProvided keep their current values. Session fills the username and Code fills the
         /// one-time code.
         /// </summary>
-        private async Task HandleAuthenticationLinkAsync(RegistrationLink registrationLink)
+        private async Task HandleRegistrationLinkAsync(RegistrationLink registrationLink)
         {
             if (registrationLink.Server != null && IxranixWhiteList.IsWhiteListed(registrationLink.Server.ToString()))
             {

@@ -52,20 +52,20 @@ namespace PriviLia.ViewModels
 
 		public string PINButtonText
 		{
-			get => _pinButtonName;
+			get => _pinButtonText;
 			set
 			{
-				if (_pinButtonName == value)
+				if (_pinButtonText == value)
 					return;
 
-				SetProperty(ref _pinButtonName, value);
+				SetProperty(ref _pinButtonText, value);
 			}
 		}
 
 		private DelegateCommand setupPinCommand;
 		private DelegateCommand showFAQCommand;
 		private DelegateCommand showAboutCommand;
-		private string _pinButtonName;
+		private string _pinButtonText;
 		private ILoginService LoginService;
 
 
@@ -75,7 +75,7 @@ namespace PriviLia.ViewModels
 			SetupPinCommand = new DelegateCommand(SetupPIN);
 			ShowFAQCommand = new DelegateCommand(ShowFAQ);
 			ShowAboutCommand = new DelegateCommand(ShowAbout);
-			_pinButtonName = AppResources.MSG_PIN_EDIT;
+			_pinButtonText = AppResources.MSG_PIN_EDIT;
 			LoginService = loginService;
 		}
 

@@ -6,7 +6,6 @@ using Prism.Navigation;
 using Prism.Services;
 using PriviLia.Helpers;
 using PriviLia.Services;
-using PriviLia.ViewModels;
 using PriviLia.ViewModels.SignaturePages;
 using System;
 using System.Collections.Generic;
@@ -232,8 +231,8 @@ namespace PriviLia.ViewModels
 				if (status.Success)
 				{
 
-					bool result = Convert.ToBoolean(status.Parameters["Result"]);
-					if (result)
+					bool accepted = Convert.ToBoolean(status.Parameters["Result"]);
+					if (accepted)
 						Result = ResultEnum.ACCEPTED;
 					else
 					{

@@ -3,7 +3,6 @@ using Prism.Services;
 using PriviLia.Helpers;
 using PriviLia.Services;
 using PriviLia.ViewModels;
-using PriviLia.ViewModels.SignaturePages;
 using System.ComponentModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -7,7 +7,6 @@ using Prism.Services;
 using PriviLia.Helpers;
 using PriviLia.Services;
 using PriviLia.ViewModels;
-using PriviLia.ViewModels.SignaturePages;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -4,7 +4,6 @@ using Prism.Navigation;
 using Prism.Services;
 using PriviLia.Helpers;
 using PriviLia.Services;
-using PriviLia.ViewModels.SignaturePages;
 using Xamarin.Forms;
 
 namespace PriviLia.ViewModels.SignaturePages

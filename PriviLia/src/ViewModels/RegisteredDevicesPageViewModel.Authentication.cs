@@ -63,9 +63,9 @@ namespace PriviLia.ViewModels
             /// <summary>
             /// Signs the login request of a scanned authentication QR code.
             /// </summary>
-            private async Task AuthenticaticateAsync(AuthenticationChallenge challenge)
+            private async Task AuthenticateAsync(AuthenticationChallenge challenge)
             {
-                await this.registeredDevicesPage.AuthenticateAsync(
+                await this.registeredDevicesPageViewModel.AuthenticateAsync(
                     allowAnyHTTPSCertificate => this.CallAction(Core.AcceptFastAuthAuthenticationChallengeAsync, challenge, allowAnyHTTPSCertificate),
                     AppResources.AUTHENTICATION_ALLOWED);
             }
