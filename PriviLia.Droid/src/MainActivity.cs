@@ -47,7 +47,7 @@ namespace PriviLia.Droid
 
         internal static readonly int NOTIFICATION_ID = 100;
 
-        const int REQUEST_CODE_CONFIRM_DEVICE_CREDENTIALS = 1;
+        const int REQUEST_CODE_POST_NOTIFICATIONS = 1;
         private bool _paused;
         private bool _openedFromNotification = false;
         private const string SP_SECURE_STORAGE_MIGRATED_FROM_SAMEERKAPPS_TO_ESSENTIALS = "SECURE_STORAGE_MIGRATED_FROM_SAMEERKAPPS_TO_ESSENTIALS";
@@ -95,7 +95,7 @@ namespace PriviLia.Droid
             {
                 if (ContextCompat.CheckSelfPermission(this, Manifest.Permission.PostNotifications) != Permission.Granted)
                 {
-                    ActivityCompat.RequestPermissions(this, new string[] { Manifest.Permission.PostNotifications }, REQUEST_CODE_CONFIRM_DEVICE_CREDENTIALS);
+                    ActivityCompat.RequestPermissions(this, new string[] { Manifest.Permission.PostNotifications }, REQUEST_CODE_POST_NOTIFICATIONS);
                 }
             }
             Window.SetFlags(WindowManagerFlags.Secure, WindowManagerFlags.Secure);

@@ -21,7 +21,6 @@ namespace PriviLia
 {
 	public partial class App : PrismApplication
 	{
-		const bool onInitialized = false;
 		public bool isRunningForeground;
 		public App() : this(null) { }
 		public LaunchMethod launchMethod = LaunchMethod.MANUAL;
@@ -46,9 +45,9 @@ namespace PriviLia
             Current.Properties["challenges"] = new ArrayList();
 
             Utilities.setLoggedIn (false);
-			ILoginService _loginService = DependencyService.Get<ILoginService>();
-			_loginService.NavigationService = NavigationService;
-            _loginService.Logout();
+			ILoginService loginService = DependencyService.Get<ILoginService>();
+			loginService.NavigationService = NavigationService;
+            loginService.Logout();
 
             // Replaces the SDK's message for this error with the localized app text.
             Strings.SignatureErrors[Strings.SignatureErrorKeys.CHALLENGE_NOT_FOUND_OR_SIGNED] = AppResources.ERROR_SIGN_FAILED;
@@ -72,9 +71,9 @@ namespace PriviLia
 
 			// The PIN branch runs when IsApplicationPinSetAsync returns false; a null or empty PIN
 			// from the prompt drops the link.
-			var appPINNotSet = await loginService.IsApplicationPinSetAsync();
+			var appPINSet = await loginService.IsApplicationPinSetAsync();
 
-			if (!appPINNotSet)
+			if (!appPINSet)
 			{
 				launchMethod = LaunchMethod.DEEPLINK;
 				var appPin = await loginService.SetApplicationPinAsync();

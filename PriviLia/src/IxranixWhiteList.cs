@@ -16,12 +16,12 @@ namespace PriviLia
 
         public static bool IsWhiteListed(string url)
         {
-            var serversUrls = SERVERS.Select(x => x.Url);
-            foreach (var serversUrl in serversUrls)
+            var serverUrls = SERVERS.Select(x => x.Url);
+            foreach (var serverUrl in serverUrls)
             {
-                Regex r = new Regex("^(?:" + serversUrl + ")(?::[0-9]+)?(?:[/?#]|$)",
+                Regex regex = new Regex("^(?:" + serverUrl + ")(?::[0-9]+)?(?:[/?#]|$)",
                     RegexOptions.Compiled | RegexOptions.IgnoreCase);
-                if (r.IsMatch(url))
+                if (regex.IsMatch(url))
                 {
                     return true;
                 }
@@ -50,10 +50,10 @@ namespace PriviLia
 
         public bool SSLCheckEnabled { get; set; } = true;
 
-        public IxranixServer(string url, bool sSLCheckEnabled = true)
+        public IxranixServer(string url, bool sslCheckEnabled = true)
         {
             this.Url = url;
-            this.SSLCheckEnabled = sSLCheckEnabled;
+            this.SSLCheckEnabled = sslCheckEnabled;
         }
 
         /// <summary>

@@ -9,18 +9,18 @@ using Xamarin.Forms;
 namespace PriviLia.Droid.Services
 {
     /// <summary>
-    /// Face login is always reported unavailable; callers should check GetAviability before calling
-    /// Authneticate.
+    /// Face login is always reported unavailable; callers should check GetAvailability before calling
+    /// Authenticate.
     /// </summary>
     public class FaceAuthImplementation_Droid : IFaceAuth
     {
-        public void Authneticate(System.Action successAction, System.Action denyAction)
+        public void Authenticate(System.Action successAction, System.Action denyAction)
         {
             // Always throws, so successAction and denyAction are never invoked.
             throw new System.NotSupportedException();
         }
 
-        public bool GetAviability()
+        public bool GetAvailability()
         {
             return false;
         }

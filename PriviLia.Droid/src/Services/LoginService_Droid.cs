@@ -148,14 +148,14 @@ namespace PriviLia.Droid.Services
             var faceAuth = DependencyService.Get<IFaceAuth>();
             var passwordAuth = DependencyService.Get<IPasswordAuth>();
             bool authenticated;
-            if (faceAuth.GetAviability())
+            if (faceAuth.GetAvailability())
             {
                 var faceResult = new TaskCompletionSource<bool>();
-                faceAuth.Authneticate(() => faceResult.TrySetResult(true), () => faceResult.TrySetResult(false));
+                faceAuth.Authenticate(() => faceResult.TrySetResult(true), () => faceResult.TrySetResult(false));
                 authenticated = await faceResult.Task;
             }
-            else if (passwordAuth.GetAviability())
-                authenticated = await passwordAuth.Authneticate();
+            else if (passwordAuth.GetAvailability())
+                authenticated = await passwordAuth.Authenticate();
             else
                 return NativeAuthenticationResult.NotAvailable;
 
@@ -175,7 +175,7 @@ namespace PriviLia.Droid.Services
 
         private static bool IsNativeAuthenticationAvailable()
         {
-            return DependencyService.Get<IFaceAuth>().GetAviability() || DependencyService.Get<IPasswordAuth>().GetAviability();
+            return DependencyService.Get<IFaceAuth>().GetAvailability() || DependencyService.Get<IPasswordAuth>().GetAvailability();
         }
 
         private static string Hash(byte[] salt, string pin)

@@ -12,29 +12,27 @@ namespace PriviLia.Droid.Services
         KeyguardManager _keyguardManager;
         MainActivity _activity;
 
-        public Task<bool> Authneticate()
+        public Task<bool> Authenticate()
         {
             _activity = Forms.Context as MainActivity;
             _keyguardManager = (KeyguardManager)Forms.Context.GetSystemService(Context.KeyguardService);
             // Without a secure lock screen there is nothing to confirm against, so the result is
             // false at once.
-            if (GetAviability())
+            if (GetAvailability())
             {
                 return ShowAuthScreen();
             }
             else
             {
-                var taskResult = new TaskCompletionSource<bool>();
-                taskResult.SetResult(false);
-                return taskResult.Task;
+                return Task.FromResult(false);
             }
         }
 
-        public bool GetAviability()
+        public bool GetAvailability()
         {
             if (_keyguardManager == null)
             {
-                // Lets GetAviability be called before Authneticate has fetched the keyguard
+                // Lets GetAvailability be called before Authenticate has fetched the keyguard
                 // manager.
                 _keyguardManager = (KeyguardManager)Forms.Context.GetSystemService(Context.KeyguardService);
             }

@@ -129,22 +129,22 @@ public enum NativeAuthenticationResult
 }
 
 /// <summary>
-/// Face recognition of the device. Callers check GetAviability before calling Authneticate.
+/// Face recognition of the device. Callers check GetAvailability before calling Authenticate.
 /// </summary>
 public interface IFaceAuth
 {
-    void Authneticate(Action successAction, Action denyAction);
-    bool GetAviability();
+    void Authenticate(Action successAction, Action denyAction);
+    bool GetAvailability();
 }
 
 /// <summary>
-/// The device credential (lock screen PIN, pattern or password). GetAviability is false without a
+/// The device credential (lock screen PIN, pattern or password). GetAvailability is false without a
 /// secure lock screen.
 /// </summary>
 public interface IPasswordAuth
 {
-    Task<bool> Authneticate();
-    bool GetAviability();
+    Task<bool> Authenticate();
+    bool GetAvailability();
 }
 
 /// <summary>

@@ -17,14 +17,14 @@ namespace PriviLia.Views
 
             Title = AppResources.ABOUT_TITLE;   // No se hace bien con la propeidad en VM. se hace aqui
 
-            TapGestureRecognizer OpenURLTap = new TapGestureRecognizer();
-            OpenURLTap.Tapped += (s, e) =>
+            TapGestureRecognizer openURLTap = new TapGestureRecognizer();
+            openURLTap.Tapped += (s, e) =>
             {
                 // The sender is the tapped Label, and its text is taken as an absolute URI; empty
                 // or malformed text throws here.
-                Device.OpenUri(new System.Uri((string)((Label)s).Text));
+                Device.OpenUri(new System.Uri(((Label)s).Text));
             };
-            URLLabel.GestureRecognizers.Add(OpenURLTap);
+            URLLabel.GestureRecognizers.Add(openURLTap);
 
             // Keeps the layout inside the iOS safe area so notches and the status bar don't cover
             // the labels.

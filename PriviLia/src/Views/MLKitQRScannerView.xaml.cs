@@ -5,39 +5,26 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace PriviLia.Views
-
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-
     public partial class MLKitQRScannerView : ContentPage
-
     {
-
         public string ReadQRLabelText;
-
-        public IScannerDelegate myScanDelegate;
-
+        public IScannerDelegate scanDelegate;
         public string result;
 
-        public MLKitQRScannerView(IScannerDelegate myScanDelegateParam)
-
+        public MLKitQRScannerView(IScannerDelegate scanDelegate)
         {
-
             InitializeComponent();
-
-            myScanDelegate = myScanDelegateParam;
-
+            this.scanDelegate = scanDelegate;
         }
 
         /// <summary>
         /// Runs for each detection, as often as ScanInterval allows.
         /// </summary>
         public async void CameraView_OnDetected(object sender, OnDetectedEventArg e)
-
         {
-
             var list = e.BarcodeResults;
-
             string result = string.Empty;
 
             // Codes are joined with no separator, in list order; an empty list still passes an
@@ -52,16 +39,13 @@ namespace PriviLia.Views
             {
                 try
                 {
-                    await myScanDelegate.DidScanAsync("QR", result);
+                    await scanDelegate.DidScanAsync("QR", result);
                 }
                 catch (Exception ex)
                 {
                     await Application.Current.MainPage.DisplayAlert(AppResources.ERROR_TITLE, ex.Message, AppResources.MSG_OK);
                 }
             });
-
         }
-
     }
-
 }

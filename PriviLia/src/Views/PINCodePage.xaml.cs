@@ -20,8 +20,8 @@ namespace PriviLia.Views
         /// </summary>
         protected override bool OnBackButtonPressed()
         {
-            var mCloseApp = DependencyService.Get<ICloseApp>();
-            mCloseApp?.Exit();
+            var closeApp = DependencyService.Get<ICloseApp>();
+            closeApp?.Exit();
             return base.OnBackButtonPressed();
         }
     }

@@ -44,7 +44,7 @@ namespace PriviLia.Views
             
             var actionConfig = new ActionSheetConfig();
             actionConfig.Options = options;
-            actionConfig.Cancel = new ActionSheetOption("Cancel", () => { return; } );
+            actionConfig.Cancel = new ActionSheetOption("Cancel", () => { } );
 
             // ActionSheet returns at once, so the selection is cleared while the menu is still
             // open; clearing it lets the same row be tapped again.

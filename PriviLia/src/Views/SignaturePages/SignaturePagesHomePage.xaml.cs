@@ -4,13 +4,11 @@ using Xamarin.Forms.Xaml;
 namespace PriviLia.Views.SignaturePages
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    public partial class SignaturePagesHomeView : ContentPage
+    public partial class SignaturePagesHomePage : ContentPage
     {
-        /// <summary>
-        /// The class name must stay equal to x:Class in the paired XAML markup.
-        /// </summary>
-        public SignaturePagesHomeView()
+        public SignaturePagesHomePage()
         {
+            // Builds the four test buttons declared in the paired XAML markup.
             InitializeComponent();
         }
     }

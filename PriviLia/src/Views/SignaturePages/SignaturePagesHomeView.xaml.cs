@@ -4,11 +4,13 @@ using Xamarin.Forms.Xaml;
 namespace PriviLia.Views.SignaturePages
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    public partial class SignaturePagesHomePage : ContentPage
+    public partial class SignaturePagesHomeView : ContentPage
     {
-        public SignaturePagesHomePage()
+        /// <summary>
+        /// The class name must stay equal to x:Class in the paired XAML markup.
+        /// </summary>
+        public SignaturePagesHomeView()
         {
-            // Builds the four test buttons declared in the paired XAML markup.
             InitializeComponent();
         }
     }
