@@ -198,16 +198,16 @@ namespace PriviLia.ViewModels
         private IMessage _messageService;
         private ILoginService _loginService;
         private string _firstPIN;
-        private DelegateCommand<string> _pINCommand;
+        private DelegateCommand<string> _pinCommand;
 
         public DelegateCommand<string> PINCommand
         {
-            get => _pINCommand;
+            get => _pinCommand;
             set
             {
                 if (Equals(PINCommand, value)) return;
 
-                _pINCommand = value;
+                _pinCommand = value;
                 OnPropertyChanged(nameof(PINCommand));
             }
         }

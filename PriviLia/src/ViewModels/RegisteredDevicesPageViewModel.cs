@@ -38,7 +38,7 @@ namespace PriviLia.ViewModels
         private string viewNotificationsToolbarText;
         private ObservableCollection<TOTPLicense> totpLicenses;
         private string settingsText;
-        private string fAqText;
+        private string faqText;
         private string registerText;
         private string deleteText;
         private bool isLoggedIn;
@@ -202,16 +202,16 @@ namespace PriviLia.ViewModels
         {
             get 
             {
-                return this.fAqText;
+                return this.faqText;
             }
             set
             {
-                if (string.Equals(this.fAqText, value, StringComparison.Ordinal))
+                if (string.Equals(this.faqText, value, StringComparison.Ordinal))
                 {
                     return;
                 }
 
-                this.fAqText = value;
+                this.faqText = value;
                 this.OnPropertyChanged(nameof(this.FAQText));
             }
         }
